@@ -70,9 +70,9 @@ namespace QuadaNix
                 if (objXmlDoc.DocumentElement.SelectSingleNode("delivery") != null)
                 {
                     XmlNode objOldNode = objXmlDoc.DocumentElement.SelectSingleNode("delivery");
-                    // Comment markers inside the old XML are altered so they cannot end the new
-                    // comment early.
-                    string strOuter = objOldNode.OuterXml.Replace("<!--", "!--").Replace("-->", "--");
+                    // An XML comment may not contain "--", so the markers of comments nested in
+                    // the section are defused before it is wrapped.
+                    string strOuter = objOldNode.OuterXml.Replace("<!--", "!**").Replace("-->", "**");
                     XmlComment objNewNode = objXmlDoc.CreateComment(strOuter);
                     // The comment is inserted next to the old node before that node is removed,
                     // because the old node is the anchor for where the comment goes.
@@ -83,7 +83,7 @@ namespace QuadaNix
                 if (objXmlDoc.DocumentElement.SelectSingleNode("submission") != null)
                 {
                     XmlNode objOldNode = objXmlDoc.DocumentElement.SelectSingleNode("submission");
-                    string strOuter = objOldNode.OuterXml.Replace("<!--", "!--").Replace("-->", "--");
+                    string strOuter = objOldNode.OuterXml.Replace("<!--", "!**").Replace("-->", "**");
                     XmlComment objNewNode = objXmlDoc.CreateComment(strOuter);
                     objXmlDoc.DocumentElement.InsertAfter(objNewNode, objOldNode);
                     objXmlDoc.DocumentElement.RemoveChild(objOldNode);
