@@ -261,7 +261,7 @@ namespace QuadaNix
                                         identityProviderClass = "Cybevex.Extension.IdentityBuiltin.WindowsIdentity, Cybevex.Extension.IdentityBuiltin";                                    
                                 }
                                 else if (providerTypeString.Equals("Cybevex.MembershipSecurity.BasicWindowsMembershipProvider", StringComparison.OrdinalIgnoreCase) ||
-                                    providerTypeString.Equals("Cybevex.MembershipSecurity.BasicWindowsMembershipProvider, Cybevex.MembershipSecurity", StringComparison.OrdinalIgnoreCase)
+                                    providerTypeString.Equals("Cybevex.MembershipSecurity.BasicWindowsMembershipProvider,Cybevex.MembershipSecurity", StringComparison.OrdinalIgnoreCase)
                                     )
                                 {
                                     providerSettingName = "Windows";
