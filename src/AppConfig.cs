@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Security;
 using System.Text;
 using System.Xml;
 using Microsoft.Win32;
@@ -185,11 +186,11 @@ namespace QuadaNix
                 // the supplied username and password into the connection string.
                 if (standardWindowsAuth == "1")
                 {
-                    sbConfig.AppendLine("       <add name=\"ConnectionString\" connectionString=\"Provider=SQLOLEDB.1;Persist Security Info=False;Initial Catalog=" + database + ";Data Source=" + server + ";Integrated Security=SSPI;\" providerName=\"System.Data.OleDb\" />");
+                    sbConfig.AppendLine("       <add name=\"ConnectionString\" connectionString=\"Provider=SQLOLEDB.1;Persist Security Info=False;Initial Catalog=" + SecurityElement.Escape(WebConfig.ConnectionStringValue(database)) + ";Data Source=" + SecurityElement.Escape(WebConfig.ConnectionStringValue(server)) + ";Integrated Security=SSPI;\" providerName=\"System.Data.OleDb\" />");
                 }
                 else
                 {
-                    sbConfig.AppendLine("       <add name=\"ConnectionString\" connectionString=\"Provider=SQLOLEDB.1;Persist Security Info=False;Initial Catalog=" + database + ";Data Source=" + server + ";User Id=" + standardUsername + ";Password=" + standardPassword + ";\" providerName=\"System.Data.OleDb\" />");
+                    sbConfig.AppendLine("       <add name=\"ConnectionString\" connectionString=\"Provider=SQLOLEDB.1;Persist Security Info=False;Initial Catalog=" + SecurityElement.Escape(WebConfig.ConnectionStringValue(database)) + ";Data Source=" + SecurityElement.Escape(WebConfig.ConnectionStringValue(server)) + ";User Id=" + SecurityElement.Escape(WebConfig.ConnectionStringValue(standardUsername)) + ";Password=" + SecurityElement.Escape(WebConfig.ConnectionStringValue(standardPassword)) + ";\" providerName=\"System.Data.OleDb\" />");
                 }
 
                 sbConfig.AppendLine(" </connectionStrings>");

@@ -38,11 +38,13 @@ namespace QuadaNix
                 }
                 providerElement.ParentNode.RemoveChild(providerElement);
             }
-            // Printer settings are moved onto an existing PrintAction entry. Unlike the email and
-            // SharePoint cases, no PrintAction entry is added here.
+            // Printer settings are moved onto the PrintAction entry, which is added as in the
+            // email case when the action providers do not hold one yet.
             providerElement = (XmlElement)configXml.DocumentElement.SelectSingleNode("delivery/providers/add[@type='Cybevex.Delivery.PrinterDeliveryProvider, Cybevex.Delivery']");
             if (providerElement != null)
             {
+                if (configXml.DocumentElement.SelectSingleNode("action/providers/add[@type='Cybevex.Action.PrintAction, Cybevex.Action']") == null)
+                    configXml.DocumentElement.SelectSingleNode("action/providers").InnerXml += "<add name=\"Print\" description=\"Print\" type=\"Cybevex.Action.PrintAction, Cybevex.Action\" />";
                 if (providerElement.HasAttribute("printerName"))
                 {
                     providerItem = providerElement.Attributes["printerName"];
@@ -959,13 +961,15 @@ namespace QuadaNix
                 {
                     dependentNode = identityNode.ParentNode;
                     bindingRedirectNode = dependentNode.SelectSingleNode("asm:bindingRedirect", ns);
+                    if (bindingRedirectNode == null)
+                        bindingRedirectNode = dependentNode.AppendChild(bindingNode.OwnerDocument.CreateElement("bindingRedirect", "urn:schemas-microsoft-com:asm.v1"));
                 }
 
                 try
                 {
                     string version = AssemblyName.GetAssemblyName(filename).Version.ToString();
-                    bindingRedirectNode.Attributes["oldVersion"].Value =  "0.0.0.0-" + version;
-                    bindingRedirectNode.Attributes["newVersion"].Value = version;
+                    ((XmlElement)bindingRedirectNode).SetAttribute("oldVersion", "0.0.0.0-" + version);
+                    ((XmlElement)bindingRedirectNode).SetAttribute("newVersion", version);
                 }
                 catch
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Common;
 using System.IO;
 using System.Globalization;
 using System.Linq;
@@ -442,9 +443,10 @@ namespace QuadaNix
                 // Not part of the standard delivered IIS, except for .json which won't be removed until a specialised role is installed
                 if (config.DocumentElement.SelectSingleNode("system.webServer/staticContent/remove[@fileExtension='.json']") == null)
                 {
-                    // The inherited mapping is removed before the mimeMap is added. IIS rejects a
+                    // The inherited mapping is removed in front of the existing entries, so it
+                    // comes before the mimeMap even when that is already there. IIS rejects a
                     // second mimeMap for an extension that is already defined at server level.
-                    config.DocumentElement.SelectSingleNode("system.webServer/staticContent").InnerXml += "<remove fileExtension=\".json\" />";
+                    config.DocumentElement.SelectSingleNode("system.webServer/staticContent").InnerXml = "<remove fileExtension=\".json\" />" + config.DocumentElement.SelectSingleNode("system.webServer/staticContent").InnerXml;
                 }
                 if (config.DocumentElement.SelectSingleNode("system.webServer/staticContent/mimeMap[@fileExtension='.json']") == null)
                 {
@@ -452,7 +454,7 @@ namespace QuadaNix
                 }
                 if (config.DocumentElement.SelectSingleNode("system.webServer/staticContent/remove[@fileExtension='.svg']") == null)
                 {
-                    config.DocumentElement.SelectSingleNode("system.webServer/staticContent").InnerXml += "<remove fileExtension=\".svg\" />";
+                    config.DocumentElement.SelectSingleNode("system.webServer/staticContent").InnerXml = "<remove fileExtension=\".svg\" />" + config.DocumentElement.SelectSingleNode("system.webServer/staticContent").InnerXml;
                 }
                 if (config.DocumentElement.SelectSingleNode("system.webServer/staticContent/mimeMap[@fileExtension='.svg']") == null)
                 {
@@ -460,7 +462,7 @@ namespace QuadaNix
                 }
                 if (config.DocumentElement.SelectSingleNode("system.webServer/staticContent/remove[@fileExtension='.woff']") == null)
                 {
-                    config.DocumentElement.SelectSingleNode("system.webServer/staticContent").InnerXml += "<remove fileExtension=\".woff\" />";
+                    config.DocumentElement.SelectSingleNode("system.webServer/staticContent").InnerXml = "<remove fileExtension=\".woff\" />" + config.DocumentElement.SelectSingleNode("system.webServer/staticContent").InnerXml;
                 }
                 if (config.DocumentElement.SelectSingleNode("system.webServer/staticContent/mimeMap[@fileExtension='.woff']") == null)
                 {
@@ -468,7 +470,7 @@ namespace QuadaNix
                 }
                 if (config.DocumentElement.SelectSingleNode("system.webServer/staticContent/remove[@fileExtension='.woff2']") == null)
                 {
-                    config.DocumentElement.SelectSingleNode("system.webServer/staticContent").InnerXml += "<remove fileExtension=\".woff2\" />";
+                    config.DocumentElement.SelectSingleNode("system.webServer/staticContent").InnerXml = "<remove fileExtension=\".woff2\" />" + config.DocumentElement.SelectSingleNode("system.webServer/staticContent").InnerXml;
                 }
                 if (config.DocumentElement.SelectSingleNode("system.webServer/staticContent/mimeMap[@fileExtension='.woff2']") == null)
                 {
@@ -506,11 +508,11 @@ namespace QuadaNix
                     }
                     if (config.DocumentElement.SelectSingleNode("system.webServer/staticContent/remove[@fileExtension='.appx']") == null)
                     {
-                        config.DocumentElement.SelectSingleNode("system.webServer/staticContent").InnerXml += "<remove fileExtension=\".appx\" />";
+                        config.DocumentElement.SelectSingleNode("system.webServer/staticContent").InnerXml = "<remove fileExtension=\".appx\" />" + config.DocumentElement.SelectSingleNode("system.webServer/staticContent").InnerXml;
                     }
                     if (config.DocumentElement.SelectSingleNode("system.webServer/staticContent/mimeMap[@fileExtension='.appx']") == null)
                     {
-                        config.DocumentElement.SelectSingleNode("system.webServer/staticContent").InnerXml += "<mimeMap fileExtension=\".appx\" mimeType=\"application/vns.ms-appx\" />";
+                        config.DocumentElement.SelectSingleNode("system.webServer/staticContent").InnerXml += "<mimeMap fileExtension=\".appx\" mimeType=\"application/vnd.ms-appx\" />";
                     }
                     #endregion WebDav
                 }
@@ -912,25 +914,25 @@ namespace QuadaNix
                     // and any other value, including null, selects user name and password.
                     if (dboWindowsAuth == "1")
                     {
-                        // Values are put into the attribute text through SecurityElement.Escape,
-                        // which escapes the XML special characters so the generated document still
-                        // parses.
-                        webNode.AppendLine("       <add name=\"DboConnectionString\" connectionString=\"Provider=SQLOLEDB.1;Persist Security Info=False;Initial Catalog=" + SecurityElement.Escape(database) + ";Data Source=" + SecurityElement.Escape(server) + ";Integrated Security=SSPI;\" providerName=\"System.Data.OleDb\" />");
+                        // Values are quoted by the connection string rules, so a ';' or '=' in them
+                        // stays part of the value, and then put into the attribute text through
+                        // SecurityElement.Escape, so the generated document still parses.
+                        webNode.AppendLine("       <add name=\"DboConnectionString\" connectionString=\"Provider=SQLOLEDB.1;Persist Security Info=False;Initial Catalog=" + SecurityElement.Escape(ConnectionStringValue(database)) + ";Data Source=" + SecurityElement.Escape(ConnectionStringValue(server)) + ";Integrated Security=SSPI;\" providerName=\"System.Data.OleDb\" />");
                     }
                     else
                     {
-                        webNode.AppendLine("       <add name=\"DboConnectionString\" connectionString=\"Provider=SQLOLEDB.1;Persist Security Info=False;Initial Catalog=" + SecurityElement.Escape(database) + ";Data Source=" + SecurityElement.Escape(server) + ";User Id=" + SecurityElement.Escape(dboUsername) + ";Password=" + SecurityElement.Escape(dboPassword) + ";\" providerName=\"System.Data.OleDb\" />");
+                        webNode.AppendLine("       <add name=\"DboConnectionString\" connectionString=\"Provider=SQLOLEDB.1;Persist Security Info=False;Initial Catalog=" + SecurityElement.Escape(ConnectionStringValue(database)) + ";Data Source=" + SecurityElement.Escape(ConnectionStringValue(server)) + ";User Id=" + SecurityElement.Escape(ConnectionStringValue(dboUsername)) + ";Password=" + SecurityElement.Escape(ConnectionStringValue(dboPassword)) + ";\" providerName=\"System.Data.OleDb\" />");
                     }
                 }
                 // Every product gets the ConnectionString entry. Only director also gets
                 // DboConnectionString, with its own credentials and the same server and database.
                 if (standardWindowsAuth == "1")
                 {
-                    webNode.AppendLine("       <add name=\"ConnectionString\" connectionString=\"Provider=SQLOLEDB.1;Persist Security Info=False;Initial Catalog=" + SecurityElement.Escape(database) + ";Data Source=" + SecurityElement.Escape(server) + ";Integrated Security=SSPI;\" providerName=\"System.Data.OleDb\" />");
+                    webNode.AppendLine("       <add name=\"ConnectionString\" connectionString=\"Provider=SQLOLEDB.1;Persist Security Info=False;Initial Catalog=" + SecurityElement.Escape(ConnectionStringValue(database)) + ";Data Source=" + SecurityElement.Escape(ConnectionStringValue(server)) + ";Integrated Security=SSPI;\" providerName=\"System.Data.OleDb\" />");
                 }
                 else
                 {
-                    webNode.AppendLine("       <add name=\"ConnectionString\" connectionString=\"Provider=SQLOLEDB.1;Persist Security Info=False;Initial Catalog=" + SecurityElement.Escape(database) + ";Data Source=" + SecurityElement.Escape(server) + ";User Id=" + SecurityElement.Escape(standardUsername) + ";Password=" + SecurityElement.Escape(standardPassword) + ";\" providerName=\"System.Data.OleDb\" />");
+                    webNode.AppendLine("       <add name=\"ConnectionString\" connectionString=\"Provider=SQLOLEDB.1;Persist Security Info=False;Initial Catalog=" + SecurityElement.Escape(ConnectionStringValue(database)) + ";Data Source=" + SecurityElement.Escape(ConnectionStringValue(server)) + ";User Id=" + SecurityElement.Escape(ConnectionStringValue(standardUsername)) + ";Password=" + SecurityElement.Escape(ConnectionStringValue(standardPassword)) + ";\" providerName=\"System.Data.OleDb\" />");
                 }
                 webNode.AppendLine(" </connectionStrings>");
                 webNode.AppendLine(" <system.web>");
@@ -983,7 +985,7 @@ namespace QuadaNix
                     webNode.AppendLine("      <remove fileExtension=\".apk\" />");
                     webNode.AppendLine("      <mimeMap fileExtension=\".apk\" mimeType=\"application/vnd.android.package-archive\" />");
                     webNode.AppendLine("      <remove fileExtension=\".appx\" />");
-                    webNode.AppendLine("      <mimeMap fileExtension=\".appx\" mimeType=\"application/vns.ms-appx\" />");
+                    webNode.AppendLine("      <mimeMap fileExtension=\".appx\" mimeType=\"application/vnd.ms-appx\" />");
                 }
                 webNode.AppendLine("    </staticContent>");
                 webNode.AppendLine("    <handlers>");
@@ -1202,6 +1204,17 @@ namespace QuadaNix
                 sb.AppendFormat(CultureInfo.InvariantCulture, "{0:X2}", b);
             }
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// Quotes a connection string value when it holds a ';', '=', quote or white space, so
+        /// that it is read back as one value; other values are returned as they are.
+        /// </summary>
+        internal static string ConnectionStringValue(string value)
+        {
+            var sb = new StringBuilder();
+            DbConnectionStringBuilder.AppendKeyValuePair(sb, "Value", value);
+            return sb.ToString().Substring("Value=".Length);
         }
     }
 }

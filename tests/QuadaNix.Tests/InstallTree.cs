@@ -37,7 +37,7 @@ namespace QuadaNix.Tests
         /// <summary>Starts QuadaNix.exe with the ten positional arguments and waits for it.</summary>
         public void Run(string appType, string dboWinAuth = "0", string standardWinAuth = "0")
         {
-            string[] args = { appType, "srv", "db", "dbo", "dbopw", dboWinAuth, "SQL", "usr", "usrpw", standardWinAuth };
+            string[] args = { appType, "srv", "db", "dbo", "dbo=pw;", dboWinAuth, "SQL", "usr", "usr&pw;", standardWinAuth };
             var info = new ProcessStartInfo("mono", "QuadaNix.exe " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
             {
                 WorkingDirectory = Path.Combine(Site, "Installer"),

@@ -9,7 +9,7 @@ namespace QuadaNix.Tests
         const string Config = "CybevexScheduler.exe.config";
 
         [Theory]
-        [InlineData("0", "User Id=usr;Password=usrpw;")]
+        [InlineData("0", "User Id=usr;Password=\"usr&pw;\";")]
         [InlineData("1", "Integrated Security=SSPI;")]
         public void NewInstallWritesConfigAndSettings(string standardWinAuth, string credentials)
         {
@@ -47,7 +47,7 @@ namespace QuadaNix.Tests
   </configSections>
   <delivery><providers><!-- old printer --><add name=""Printer"" type=""Cybevex.Delivery.PrinterDeliveryProvider, Cybevex.Delivery"" printerName=""P1"" copies=""2"" /></providers></delivery>
   <submission><providers /></submission>
-  <action><providers><add name=""Print"" type=""Cybevex.Action.PrintAction, Cybevex.Action"" /></providers></action>
+  <action><providers /></action>
   <state><providers><add name=""S"" type=""My.State, My"" table=""T"" /></providers></state>
   <system.web>
     <membership defaultProvider=""Ldap""><providers><add name=""Ldap"" type=""Cybevex.MembershipSecurity.LDAPMembershipProvider"" server=""ldap1"" /></providers></membership>

@@ -21,8 +21,8 @@ namespace QuadaNix.Tests
                 XmlElement root = tree.Xml("Web.config").DocumentElement;
                 Assert.Equal("ABCD", root.SelectSingleNode("system.web/machineKey/@decryptionKey").Value);
                 Assert.Equal("1234", root.SelectSingleNode("system.web/machineKey/@validationKey").Value);
-                Assert.Contains("User Id=dbo;Password=dbopw;", root.SelectSingleNode("connectionStrings/add[@name='DboConnectionString']/@connectionString").Value);
-                Assert.Contains("User Id=usr;Password=usrpw;", root.SelectSingleNode("connectionStrings/add[@name='ConnectionString']/@connectionString").Value);
+                Assert.Contains("User Id=dbo;Password=\"dbo=pw;\";", root.SelectSingleNode("connectionStrings/add[@name='DboConnectionString']/@connectionString").Value);
+                Assert.Contains("User Id=usr;Password=\"usr&pw;\";", root.SelectSingleNode("connectionStrings/add[@name='ConnectionString']/@connectionString").Value);
 
                 var settings = tree.Settings();
                 Assert.NotNull(settings["Styles"]["Well"]);
@@ -75,6 +75,7 @@ namespace QuadaNix.Tests
     <machineKey decryptionKey=""EC25B2AE0C71034C604BB4E4FCA93E76891A061CBEDF0706"" validationKey=""AA"" />
     <pages theme=""Blue"" />
   </system.web>
+  <system.webServer><staticContent><mimeMap fileExtension="".json"" mimeType=""application/json"" /></staticContent></system.webServer>
 </configuration>");
 
                 tree.Run("manage");
@@ -92,6 +93,7 @@ namespace QuadaNix.Tests
                 Assert.Equal("4.6.2", root.SelectSingleNode("system.web/compilation/@targetFramework").Value);
                 Assert.Equal("4.6.2", root.SelectSingleNode("system.web/httpRuntime/@targetFramework").Value);
                 Assert.StartsWith("Microsoft.ReportViewer.Common, Version=11.0.0.0", root.SelectSingleNode("system.web/compilation/assemblies/add/@assembly").Value);
+                Assert.NotNull(root.SelectSingleNode("system.webServer/staticContent/remove[@fileExtension='.json']/following-sibling::mimeMap[@fileExtension='.json']"));
                 Assert.Contains("Version=11.0.0.0", root.SelectSingleNode("system.web/httpHandlers/add[@path='Reserved.ReportViewerWebControl.axd']/@type").Value);
 
                 var settings = tree.Settings();
