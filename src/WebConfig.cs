@@ -140,8 +140,8 @@ namespace QuadaNix
                 if (config.DocumentElement.SelectSingleNode(locationBase + "/membership[@defaultProvider='StandardMembershipProvider']") != null)
                 {
                     // The membership node is selected by the old provider name before it is
-                    // renamed. Line 130 must stay last, because it changes the name that the XPath
-                    // in line 129 looks for.
+                    // renamed. The provider's name must be changed last, because the XPath in the
+                    // line before it looks for the old name.
                     config.DocumentElement.SelectSingleNode(locationBase + "/membership").Attributes["defaultProvider"].Value = "BasicWindowsMembershipProvider";
                     // This assumes an authentication element exists under the same system.web as
                     // the membership element. The mode is switched to Windows together with the
@@ -799,7 +799,7 @@ namespace QuadaNix
                     }
                     if (config.DocumentElement.SelectSingleNode("system.webServer/handlers/remove[@name='ExtensionlessUrlHandler-Integrated-4.0']") == null)
                     {
-                        // This remove must come before the add at line 680. It clears the
+                        // This remove must come before the add below. It clears the
                         // inherited handler of the same name so the re-add does not clash as a
                         // duplicate entry.
                         config.DocumentElement.SelectSingleNode("system.webServer/handlers").InnerXml = "<remove name=\"ExtensionlessUrlHandler-Integrated-4.0\" />" + config.DocumentElement.SelectSingleNode("system.webServer/handlers").InnerXml;
