@@ -641,25 +641,25 @@ namespace QuadaNix
                                         {
                                             // SharePoint and Print settings share one "Actions"
                                             // object, under the keys "SharePoint" and "Print".
-                                            var sharepointSettings = configRoot["Actions"] as JObject;
-                                            if (sharepointSettings == null)
+                                            var actionSettings = configRoot["Actions"] as JObject;
+                                            if (actionSettings == null)
                                             {
-                                                sharepointSettings = new JObject();
-                                                configRoot["Actions"] = sharepointSettings;
+                                                actionSettings = new JObject();
+                                                configRoot["Actions"] = actionSettings;
                                             }
 
-                                            sharepointSettings["SharePoint"] = providerSettings;
+                                            actionSettings["SharePoint"] = providerSettings;
                                         }
                                         else if (newActionType == "Cybevex.Extension.ActionBuiltin.PrintAction, Cybevex.Extension.ActionBuiltin")
                                         {
-                                            var printSettings = configRoot["Actions"] as JObject;
-                                            if (printSettings == null)
+                                            var actionSettings = configRoot["Actions"] as JObject;
+                                            if (actionSettings == null)
                                             {
-                                                printSettings = new JObject();
-                                                configRoot["Actions"] = printSettings;
+                                                actionSettings = new JObject();
+                                                configRoot["Actions"] = actionSettings;
                                             }
 
-                                            printSettings["Print"] = providerSettings;
+                                            actionSettings["Print"] = providerSettings;
                                         }
                                     }
 
@@ -680,10 +680,10 @@ namespace QuadaNix
 
             if (product != "director")
             {
-                XmlElement customFieldProvidersElement = (XmlElement)configXml.DocumentElement.SelectSingleNode("customquestion/providers");
-                if (customFieldProvidersElement != null)
+                XmlElement customQuestionProvidersElement = (XmlElement)configXml.DocumentElement.SelectSingleNode("customquestion/providers");
+                if (customQuestionProvidersElement != null)
                 {
-                    int nodeCount = customFieldProvidersElement.ChildNodes.Count;
+                    int nodeCount = customQuestionProvidersElement.ChildNodes.Count;
                     if (nodeCount > 0)
                     {
                         var legacyCustomQuestion = configRoot["LegacyCustomQuestions"] as JObject;
@@ -692,7 +692,7 @@ namespace QuadaNix
 
                         for (int i = (nodeCount - 1); i >= 0; i--)
                         {
-                            XmlNode node = customFieldProvidersElement.ChildNodes[i];
+                            XmlNode node = customQuestionProvidersElement.ChildNodes[i];
                             if (node.Name == "add")
                             {
                                 string type = "";
@@ -713,7 +713,7 @@ namespace QuadaNix
                                     legacyCustomQuestion[type] = providerSettings;
 
                                 extensionsArray.Add("Cybevex.CustomQuestion.LegacyCustomQuestion`1[[" + type + "]], Cybevex.CustomQuestion");
-                                customFieldProvidersElement.RemoveChild(node);
+                                customQuestionProvidersElement.RemoveChild(node);
                             }
                         }
 
@@ -1047,15 +1047,15 @@ namespace QuadaNix
             defaultLabelObj["class"] = "labelIx label-default";
             stylesObj["Label (default)"] = defaultLabelObj;
 
-            var successLabelObj = new JObject();
-            successLabelObj["appliesto"] = "question";
-            successLabelObj["class"] = "labelIx label-primary";
-            stylesObj["Label (primary)"] = successLabelObj;
-
             var primaryLabelObj = new JObject();
             primaryLabelObj["appliesto"] = "question";
-            primaryLabelObj["class"] = "labelIx label-success";
-            stylesObj["Label (success)"] = primaryLabelObj;
+            primaryLabelObj["class"] = "labelIx label-primary";
+            stylesObj["Label (primary)"] = primaryLabelObj;
+
+            var successLabelObj = new JObject();
+            successLabelObj["appliesto"] = "question";
+            successLabelObj["class"] = "labelIx label-success";
+            stylesObj["Label (success)"] = successLabelObj;
 
             var infoLabelObj = new JObject();
             infoLabelObj["appliesto"] = "question";

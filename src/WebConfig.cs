@@ -1167,10 +1167,10 @@ namespace QuadaNix
             string decryptionKey;
             // Aes.Create produces a 256-bit key by default: 32 bytes, which BinaryToHex turns into
             // 64 hex characters.
-            using (var rijndael = Aes.Create())
+            using (var aes = Aes.Create())
             {
-                rijndael.GenerateKey();
-                decryptionKey = BinaryToHex(rijndael.Key);
+                aes.GenerateKey();
+                decryptionKey = BinaryToHex(aes.Key);
             }
 
             string validationKey;
