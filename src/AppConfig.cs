@@ -1,10 +1,8 @@
-using System;
 using System.IO;
 using System.Reflection;
 using System.Security;
 using System.Text;
 using System.Xml;
-using Microsoft.Win32;
 
 namespace QuadaNix
 {

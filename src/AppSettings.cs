@@ -102,7 +102,7 @@ namespace QuadaNix
             objConfig["Authentication"] = objAuthentication;
 
             // The file is written as UTF-8 with indented JSON from JObject.ToString.
-            System.IO.File.WriteAllText(settingsjsonfile, objConfig.ToString(), Encoding.UTF8);
+            File.WriteAllText(settingsjsonfile, objConfig.ToString(), Encoding.UTF8);
         }
     }
 }

@@ -861,8 +861,7 @@ namespace QuadaNix
         public static void BindingRedirects(XmlDocument configXml, bool filesInBin)
         {
             XmlNode runtimeNode = configXml.DocumentElement.SelectSingleNode("runtime");
-            XmlNamespaceManager ns = null;
-            ns = new XmlNamespaceManager(configXml.NameTable);
+            XmlNamespaceManager ns = new XmlNamespaceManager(configXml.NameTable);
             // assemblyBinding and its children live in this namespace, so XPath needs a prefix for
             // them. runtime itself has no namespace.
             ns.AddNamespace("asm", "urn:schemas-microsoft-com:asm.v1");

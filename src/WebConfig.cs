@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
 using System.Globalization;
-using System.Linq;
 using System.Reflection;
 using System.Security;
 using System.Security.Cryptography;
@@ -46,9 +44,7 @@ namespace QuadaNix
             // The installer runs from a subfolder, and Web.config sits in the folder above it.
             string exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             
-            string webconfig = null;
-
-            webconfig = Path.Combine(Path.Combine(exePath, ".."), "Web.config");
+            string webconfig = Path.Combine(Path.Combine(exePath, ".."), "Web.config");
 
             string locationBase = null;
             
